@@ -1,9 +1,11 @@
 using Mono.Data.Sqlite;
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Windows.Forms;
 using Xunit;
@@ -43,7 +45,7 @@ namespace MOD_PROVISIONING.Tests
                 db.Open();
                 using (var reader = command.ExecuteReader())
                 {
-                    var rows = new System.Collections.Generic.List<string>();
+                    var rows = new List<string>();
                     while (reader.Read())
                     {
                         rows.Add(string.Join("|", Enumerable.Range(0, reader.FieldCount).Select(reader.GetValue)));
@@ -86,7 +88,7 @@ namespace MOD_PROVISIONING.Tests
             string db = NewDatabase("CLIENTI", "ARTICOLI", "FORNITORI");
             var log = Click(Local(db), f => f.BTNADD);
             Assert.Contains(log, l => l.EndsWith(" - Connessione Business LOC test: OK!"));
-            Assert.Contains(log, l => System.Text.RegularExpressions.Regex.IsMatch(l, @" - Versione server SQL Business:\d+\.\d+\.\d+$"));
+            Assert.Contains(log, l => Regex.IsMatch(l, @" - Versione server SQL Business:\d+\.\d+\.\d+$"));
             Assert.Equal("SCOPE_ARTICOLI|ARTICOLI|ARTICOLI;SCOPE_CLIENTI|CLIENTI|CLIENTI", Query(db, "SELECT * FROM scope_info ORDER BY scope_name"));
             Assert.Equal("LOC_ARTICOLI_tracking;LOC_CLIENTI_tracking", Tracking(db));
             Assert.Equal("1|uno;2|due", Query(db, "SELECT * FROM LOC_CLIENTI_tracking ORDER BY ID"));
