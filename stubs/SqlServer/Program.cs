@@ -83,18 +83,17 @@ namespace SqlServer
         {
             var msg = new MemoryStream();
             var header = new byte[8];
+            type = 0;
             do
             {
                 if (!Fill(stream, header))
                 {
-                    type = 0;
                     return null;
                 }
 
                 var body = new byte[(header[2] << 8 | header[3]) - 8];
                 if (!Fill(stream, body))
                 {
-                    type = 0;
                     return null;
                 }
 
