@@ -253,6 +253,7 @@ namespace MOD_PROVISIONING
             {
                 ProjectData.SetProjectError(ex);
                 Exception ex2 = ex;
+                LBXLog.Items.Insert(0, "MESSAGGIO DI ERRORE: " + ex2.Message + " " + Conversions.ToString(DateAndTime.Now));
                 Enabled = true;
                 ProjectData.ClearProjectError();
             }
@@ -288,6 +289,7 @@ namespace MOD_PROVISIONING
             {
                 ProjectData.SetProjectError(ex);
                 Exception ex2 = ex;
+                LBXLog.Items.Insert(0, "MESSAGGIO DI ERRORE: " + ex2.Message + " " + Conversions.ToString(DateAndTime.Now));
                 Enabled = true;
                 ProjectData.ClearProjectError();
             }
