@@ -172,16 +172,15 @@ namespace MOD_PROVISIONING
             {
                 // Moving the Click handler from the old button to the new one keeps exactly one
                 // subscription when the designer assigns the control.
-                EventHandler EventHandler = BTNADD_Click;
                 if (_BTNADD != null)
                 {
-                    _BTNADD.Click -= EventHandler;
+                    _BTNADD.Click -= BTNADD_Click;
                 }
 
                 _BTNADD = value;
                 if (_BTNADD != null)
                 {
-                    _BTNADD.Click += EventHandler;
+                    _BTNADD.Click += BTNADD_Click;
                 }
             }
         }
@@ -202,16 +201,15 @@ namespace MOD_PROVISIONING
             {
                 // Same handler swap as BTNADD, so reassigning the button never leaves BTNSUB_Click
                 // attached twice.
-                EventHandler EventHandler = BTNSUB_Click;
                 if (_BTNSUB != null)
                 {
-                    _BTNSUB.Click -= EventHandler;
+                    _BTNSUB.Click -= BTNSUB_Click;
                 }
 
                 _BTNSUB = value;
                 if (_BTNSUB != null)
                 {
-                    _BTNSUB.Click += EventHandler;
+                    _BTNSUB.Click += BTNSUB_Click;
                 }
             }
         }
@@ -236,8 +234,7 @@ namespace MOD_PROVISIONING
                 catch (SqlException ex)
                 {
                     ProjectData.SetProjectError(ex);
-                    SqlException e1 = ex;
-                    LBXLog.Items.Insert(0, Conversions.ToString(DateAndTime.Now) + " - " + e1.Message);
+                    LBXLog.Items.Insert(0, Conversions.ToString(DateAndTime.Now) + " - " + ex.Message);
                     ProjectData.ClearProjectError();
                     Enabled = true;
                     return;
@@ -252,8 +249,7 @@ namespace MOD_PROVISIONING
             catch (Exception ex)
             {
                 ProjectData.SetProjectError(ex);
-                Exception ex2 = ex;
-                LBXLog.Items.Insert(0, "MESSAGGIO DI ERRORE: " + ex2.Message + " " + Conversions.ToString(DateAndTime.Now));
+                LBXLog.Items.Insert(0, "MESSAGGIO DI ERRORE: " + ex.Message + " " + Conversions.ToString(DateAndTime.Now));
                 Enabled = true;
                 ProjectData.ClearProjectError();
             }
@@ -275,8 +271,7 @@ namespace MOD_PROVISIONING
                 catch (SqlException ex)
                 {
                     ProjectData.SetProjectError(ex);
-                    SqlException e1 = ex;
-                    LBXLog.Items.Insert(0, Conversions.ToString(DateAndTime.Now) + " - " + e1.Message);
+                    LBXLog.Items.Insert(0, Conversions.ToString(DateAndTime.Now) + " - " + ex.Message);
                     ProjectData.ClearProjectError();
                     Enabled = true;
                     return;
@@ -288,8 +283,7 @@ namespace MOD_PROVISIONING
             catch (Exception ex)
             {
                 ProjectData.SetProjectError(ex);
-                Exception ex2 = ex;
-                LBXLog.Items.Insert(0, "MESSAGGIO DI ERRORE: " + ex2.Message + " " + Conversions.ToString(DateAndTime.Now));
+                LBXLog.Items.Insert(0, "MESSAGGIO DI ERRORE: " + ex.Message + " " + Conversions.ToString(DateAndTime.Now));
                 Enabled = true;
                 ProjectData.ClearProjectError();
             }
@@ -317,8 +311,7 @@ namespace MOD_PROVISIONING
 
                 // scope dei clienti
                 dstbl.ReadXml(Application.StartupPath + @"\Data.xml");
-                var argtbl = dstbl.Tables["Tabelle"];
-                var peersrows_unfiltered = argtbl.Select();
+                var peersrows_unfiltered = dstbl.Tables["Tabelle"].Select();
                 // UBound is the last index (Length - 1), so an empty table gives -1 and the loop
                 // body never runs.
                 int loopTo = Information.UBound(peersrows_unfiltered, 1);
@@ -331,11 +324,10 @@ namespace MOD_PROVISIONING
                         // setting scope 
                         string ConnectionNameA = peersrows_unfiltered[i][0].ToString();
                         string ConnectionNameB = peersrows_unfiltered[i][1].ToString();
-                        var argscopename = peersrows_unfiltered[i][3].ToString();
                         // Column indexes 0, 1, 3, 5 and 6 of Data.xml's "Tabelle" table are passed
                         // positionally, so reordering the XML columns changes what reaches
                         // CreaScopeDescription.
-                        if (globals.CreaScopeDescription(ref ConnectionNameA, ref ConnectionNameB, argscopename, peersrows_unfiltered[i][5].ToString(), peersrows_unfiltered[i][6].ToString(), ref err))
+                        if (globals.CreaScopeDescription(ref ConnectionNameA, ref ConnectionNameB, peersrows_unfiltered[i][3].ToString(), peersrows_unfiltered[i][5].ToString(), peersrows_unfiltered[i][6].ToString(), ref err))
                         {
                             LBXLog.Items.Insert(0, err + " " + Conversions.ToString(DateAndTime.Now));
                         }
@@ -388,8 +380,7 @@ namespace MOD_PROVISIONING
             catch (Exception ex)
             {
                 ProjectData.SetProjectError(ex);
-                Exception ex2 = ex;
-                LBXLog.Items.Insert(0, "MESSAGGIO DI ERRORE: " + ex2.Message + " " + Conversions.ToString(DateAndTime.Now));
+                LBXLog.Items.Insert(0, "MESSAGGIO DI ERRORE: " + ex.Message + " " + Conversions.ToString(DateAndTime.Now));
                 ProjectData.ClearProjectError();
             }
             finally
@@ -422,8 +413,7 @@ namespace MOD_PROVISIONING
 
                 // scope dei clienti
                 dstbl.ReadXml(Application.StartupPath + @"\Data.xml");
-                var argtbl = dstbl.Tables["Tabelle"];
-                var peersrows_unfiltered = argtbl.Select();
+                var peersrows_unfiltered = dstbl.Tables["Tabelle"].Select();
                 int loopTo = Information.UBound(peersrows_unfiltered, 1);
                 for (i = 0; i <= loopTo; i++)
                 {
@@ -467,8 +457,7 @@ namespace MOD_PROVISIONING
             catch (Exception ex)
             {
                 ProjectData.SetProjectError(ex);
-                Exception ex2 = ex;
-                LBXLog.Items.Insert(0, "MESSAGGIO DI ERRORE: " + ex2.Message + " " + Conversions.ToString(DateAndTime.Now));
+                LBXLog.Items.Insert(0, "MESSAGGIO DI ERRORE: " + ex.Message + " " + Conversions.ToString(DateAndTime.Now));
                 ProjectData.ClearProjectError();
             }
             finally
