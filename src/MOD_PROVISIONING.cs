@@ -322,12 +322,12 @@ namespace MOD_PROVISIONING
                     if (Operators.CompareString(peersrows_unfiltered[i][2].ToString(), "S", false) == 0)
                     {
                         // setting scope 
-                        string ConnectionNameA = peersrows_unfiltered[i][0].ToString();
-                        string ConnectionNameB = peersrows_unfiltered[i][1].ToString();
+                        string TableNameA = peersrows_unfiltered[i][0].ToString();
+                        string TableNameB = peersrows_unfiltered[i][1].ToString();
                         // Column indexes 0, 1, 3, 5 and 6 of Data.xml's "Tabelle" table are passed
                         // positionally, so reordering the XML columns changes what reaches
                         // CreaScopeDescription.
-                        if (globals.CreaScopeDescription(ref ConnectionNameA, ref ConnectionNameB, peersrows_unfiltered[i][3].ToString(), peersrows_unfiltered[i][5].ToString(), peersrows_unfiltered[i][6].ToString(), ref err))
+                        if (globals.CreaScopeDescription(ref TableNameA, ref TableNameB, peersrows_unfiltered[i][3].ToString(), peersrows_unfiltered[i][5].ToString(), peersrows_unfiltered[i][6].ToString(), ref err))
                         {
                             LBXLog.Items.Insert(0, err + " " + Conversions.ToString(DateAndTime.Now));
                         }

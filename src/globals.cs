@@ -12,25 +12,25 @@ namespace MOD_PROVISIONING
         public static SqlConnection connBusinessLoc = new SqlConnection();
         private static Dictionary<string, SqlSyncScopeProvisioning> scopeProvisioning = new Dictionary<string, SqlSyncScopeProvisioning>();
 
-        public static bool CreaScopeDescription(ref string ConnectionNameA, ref string ConnectionNameB, string scopename, string prefisso, string schema, ref string err)
+        public static bool CreaScopeDescription(ref string TableNameA, ref string TableNameB, string scopename, string prefisso, string schema, ref string err)
         {
             try
             {
                 var scopeDesc = new DbSyncScopeDescription(scopename);
-                var tableDesc = SqlSyncDescriptionBuilder.GetDescriptionForTable(ConnectionNameA, connBusinessLoc);
-                tableDesc.GlobalName = ConnectionNameB;
+                var tableDesc = SqlSyncDescriptionBuilder.GetDescriptionForTable(TableNameA, connBusinessLoc);
+                tableDesc.GlobalName = TableNameB;
                 scopeDesc.Tables.Add(tableDesc);
                 var serverProvision = new SqlSyncScopeProvisioning(connBusinessLoc, scopeDesc);
                 serverProvision.ObjectPrefix = prefisso;
                 serverProvision.ObjectSchema = schema;
                 scopeProvisioning[scopename] = serverProvision;
-                err = "Scope " + scopename + " descritto: " + ConnectionNameA + " -> " + ConnectionNameB;
+                err = "Scope " + scopename + " descritto: " + TableNameA + " -> " + TableNameB;
                 return true;
             }
             catch (Exception ex)
             {
                 ProjectData.SetProjectError(ex);
-                err = "Errore descrizione scope " + scopename + " (" + ConnectionNameA + "): " + ex.Message;
+                err = "Errore descrizione scope " + scopename + " (" + TableNameA + "): " + ex.Message;
                 ProjectData.ClearProjectError();
                 return false;
             }
@@ -63,21 +63,21 @@ namespace MOD_PROVISIONING
             }
         }
 
-        public static bool StopProvisioning(string ConnectionNameA, string ConnectionNameB, string prefisso, string schema, ref string err)
+        public static bool StopProvisioning(string TableNameA, string TableNameB, string prefisso, string schema, ref string err)
         {
             try
             {
                 var serverDeprovision = new SqlSyncScopeDeprovisioning(connBusinessLoc);
                 serverDeprovision.ObjectPrefix = prefisso;
                 serverDeprovision.ObjectSchema = schema;
-                serverDeprovision.DeprovisionTable(ConnectionNameA);
-                err = "Provisioning disattivato: " + ConnectionNameA + " -> " + ConnectionNameB;
+                serverDeprovision.DeprovisionTable(TableNameA);
+                err = "Provisioning disattivato: " + TableNameA + " -> " + TableNameB;
                 return true;
             }
             catch (Exception ex)
             {
                 ProjectData.SetProjectError(ex);
-                err = "Errore disattivazione " + ConnectionNameA + " -> " + ConnectionNameB + ": " + ex.Message;
+                err = "Errore disattivazione " + TableNameA + " -> " + TableNameB + ": " + ex.Message;
                 ProjectData.ClearProjectError();
                 return false;
             }
